@@ -1614,7 +1614,7 @@ namespace FelixCore
         }
 
         /// <summary>
-        /// Sends the one-byte DevType command and accepts a reply of up to 55 bytes. The reply
+        /// Sends the one-byte GetDeviceType command and accepts a reply of up to 55 bytes. The reply
         /// stays in Globals.TempBuf, and the return value is SendCommand's result.
         /// </summary>
         public static bool DevType()
@@ -1623,7 +1623,7 @@ namespace FelixCore
             {
                 using (var writer = new BinaryWriter(memoryStream))
                 {
-                    writer.Write((byte)EnumFrCommand.DevType);
+                    writer.Write((byte)EnumFrCommand.GetDeviceType);
 
                     var data = memoryStream.ToArray();
 
@@ -1702,7 +1702,7 @@ namespace FelixCore
             {
                 using (var writer = new BinaryWriter(memoryStream))
                 {
-                    writer.Write((byte)EnumFrCommand.ProgDateFr);
+                    writer.Write((byte)EnumFrCommand.SetDate);
                     writer.Write(Globals.StrToBCD(Str_WrDate));
 
                     var data = memoryStream.ToArray();
@@ -1726,7 +1726,7 @@ namespace FelixCore
             {
                 using (var writer = new BinaryWriter(memoryStream))
                 {
-                    writer.Write((byte)EnumFrCommand.ProgTimeFr);
+                    writer.Write((byte)EnumFrCommand.SetTime);
                     writer.Write(Globals.StrToBCD(strWrTime));
                     var data = memoryStream.ToArray();
                     DataSendEvent?.Invoke(BitConverter.ToString(data), ((EnumFrCommand)data[0]).ToString());
@@ -1841,8 +1841,8 @@ namespace FelixCore
         public static void AddOrRefundInCheque(int price, int amount, int section = 1, bool isRefund = false)
         {
             var commandCode = isRefund
-                ? (byte)EnumFrCommand.RefundInCheque
-                : (byte)EnumFrCommand.AddInCheque;
+                ? (byte)EnumFrCommand.ReturnGoodFromCheque
+                : (byte)EnumFrCommand.RegisterGoodInCheque;
 
             using (var memoryStream = new MemoryStream())
             {
@@ -1868,7 +1868,7 @@ namespace FelixCore
         }
 
         /// <summary>
-        /// Sends the GetSum byte and accepts up to 30 reply bytes. The amount reaches callers only
+        /// Sends the GetSumInCashDrawer byte and accepts up to 30 reply bytes. The amount reaches callers only
         /// through Globals.TempBuf.
         /// </summary>
         public static void GetSumInCashDrawer()
@@ -1877,7 +1877,7 @@ namespace FelixCore
             {
                 using (var writer = new BinaryWriter(memoryStream))
                 {
-                    writer.Write((byte)EnumFrCommand.GetSum);
+                    writer.Write((byte)EnumFrCommand.GetSumInCashDrawer);
 
                     var data = memoryStream.ToArray();
 
@@ -1888,7 +1888,7 @@ namespace FelixCore
         }
 
         /// <summary>
-        /// Same exchange shape as GetSumInCashDrawer, with the GetLastReportSum command; the reply
+        /// Same exchange shape as GetSumInCashDrawer, with the GetLastXReportSum command; the reply
         /// is left in Globals.TempBuf.
         /// </summary>
         public static void GetLastXReportSum()
@@ -1897,7 +1897,7 @@ namespace FelixCore
             {
                 using (var writer = new BinaryWriter(memoryStream))
                 {
-                    writer.Write((byte)EnumFrCommand.GetLastReportSum);
+                    writer.Write((byte)EnumFrCommand.GetLastXReportSum);
 
                     var data = memoryStream.ToArray();
 
@@ -1917,7 +1917,7 @@ namespace FelixCore
             {
                 using (var writer = new BinaryWriter(memoryStream))
                 {
-                    writer.Write((byte)EnumFrCommand.AddPayment);
+                    writer.Write((byte)EnumFrCommand.AddPaymentInCheque);
                     writer.Write((byte)0);//Byte password
                     writer.Write((byte)paymentType);//Byte Payment type
                     writer.Write(Globals.StrToBCD(sum.ToString("0000000000")));//Str(12) sum
@@ -1931,7 +1931,7 @@ namespace FelixCore
         }
 
         /// <summary>
-        /// Same payload layout as AddPaymentInCheque, but with the CloseChequeEx command and a
+        /// Same payload layout as AddPaymentInCheque, but with the CloseCheque command and a
         /// reply limit of 6 bytes. The outcome shows only in Globals.
         /// </summary>
         public static void CloseCheque(EnumPaymentType paymentType, int sum)
@@ -1942,7 +1942,7 @@ namespace FelixCore
             {
                 using (var writer = new BinaryWriter(memoryStream))
                 {
-                    writer.Write((byte)EnumFrCommand.CloseChequeEx);
+                    writer.Write((byte)EnumFrCommand.CloseCheque);
                     writer.Write((byte)0);//Byte password
                     writer.Write(type);//Byte Payment type
                     writer.Write(Globals.StrToBCD(sum.ToString("0000000000")));//Str(12) sum
@@ -1995,7 +1995,7 @@ namespace FelixCore
         }
 
         /// <summary>
-        /// Sends the PrintHeader byte alone, with a 6-byte reply limit.
+        /// Sends the PrintHeaderOfCheque byte alone, with a 6-byte reply limit.
         /// </summary>
         public static void PrintHeaderOfCheque()
         {
@@ -2003,7 +2003,7 @@ namespace FelixCore
             {
                 using (var writer = new BinaryWriter(memoryStream))
                 {
-                    writer.Write((byte)EnumFrCommand.PrintHeader);
+                    writer.Write((byte)EnumFrCommand.PrintHeaderOfCheque);
 
                     var data = memoryStream.ToArray();
 
@@ -2014,7 +2014,7 @@ namespace FelixCore
         }
 
         /// <summary>
-        /// Sends the PrintFooter byte alone, with a 6-byte reply limit.
+        /// Sends the PrintFooterOfCheque byte alone, with a 6-byte reply limit.
         /// </summary>
         public static void PrintFooterOfCheque()
         {
@@ -2022,7 +2022,7 @@ namespace FelixCore
             {
                 using (var writer = new BinaryWriter(memoryStream))
                 {
-                    writer.Write((byte)EnumFrCommand.PrintFooter);
+                    writer.Write((byte)EnumFrCommand.PrintFooterOfCheque);
 
                     var data = memoryStream.ToArray();
 
@@ -2042,7 +2042,7 @@ namespace FelixCore
             {
                 using (var writer = new BinaryWriter(memoryStream))
                 {
-                    writer.Write((byte)EnumFrCommand.PrintDemo);
+                    writer.Write((byte)EnumFrCommand.Demo);
                     writer.Write(0);
                     writer.Write(0);
                     writer.Write(0);
@@ -2147,7 +2147,7 @@ namespace FelixCore
         }
 
         /// <summary>
-        /// Sends the PrintCloseReport command with reportType as the second byte, so the same call
+        /// Sends the XReport command with reportType as the second byte, so the same call
         /// serves every EnumReportType; the default selects XReport. Returns SendCommand's result.
         /// </summary>
         public static bool PrintXReport(EnumReportType reportType = EnumReportType.XReport)
@@ -2156,7 +2156,7 @@ namespace FelixCore
             {
                 using (var writer = new BinaryWriter(memoryStream))
                 {
-                    writer.Write((byte)EnumFrCommand.PrintCloseReport);
+                    writer.Write((byte)EnumFrCommand.XReport);
                     writer.Write((byte)reportType);
 
                     var data = memoryStream.ToArray();
@@ -2213,7 +2213,7 @@ namespace FelixCore
             {
                 using (var writer = new BinaryWriter(memoryStream))
                 {
-                    writer.Write((byte)EnumFrCommand.AddDiscount);
+                    writer.Write((byte)EnumFrCommand.Discount);
                     writer.Write((byte)0);
                     writer.Write((byte)area);
                     writer.Write((byte)typeDiscount);
