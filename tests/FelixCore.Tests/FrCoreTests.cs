@@ -1,0 +1,338 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+using FelixCore.Enums;
+using Xunit;
+
+// FrCore's state is static, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FelixCore.Tests
+{
+    /// <summary>
+    /// A socat pseudo-terminal pair of the test's own, with the register stand-in on one end
+    /// unless told otherwise; the host end is for FrCore.
+    /// </summary>
+    public sealed class Line : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        private readonly Process _socat;
+        private readonly Process _register;
+
+        public string HostEnd => Path.Combine(_folder, "host");
+
+        public Line(bool withRegister = true)
+        {
+            Directory.CreateDirectory(_folder);
+            var registerEnd = Path.Combine(_folder, "register");
+            _socat = Start("socat", $"pty,raw,echo=0,link={registerEnd} pty,raw,echo=0,link={HostEnd}");
+            for (var i = 0; i < 50 && !(File.Exists(registerEnd) && File.Exists(HostEnd)); i++)
+            {
+                Thread.Sleep(100);
+            }
+            if (withRegister)
+            {
+                _register = Start("mono", $"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FiscalRegister.exe")} {registerEnd}");
+            }
+        }
+
+        private static Process Start(string program, string arguments)
+        {
+            return Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true });
+        }
+
+        public void Dispose()
+        {
+            FrCore.ClosePort();
+            _register?.Kill();
+            _socat.Kill();
+            _socat.WaitForExit();
+            Directory.Delete(_folder, true);
+        }
+    }
+
+    public class PortTests
+    {
+        [Fact]
+        public void OpenPortFailsWithCode50OnNonNumericBaudOrMissingPort()
+        {
+            var (port, baud) = (FrCore.StrPort, FrCore.StrBaud);
+            try
+            {
+                foreach (var (badPort, badBaud) in new[] { ("/dev/null", "115200b"), ("/nonexistent/port", "115200") })
+                {
+                    FrCore.StrPort = badPort;
+                    FrCore.StrBaud = badBaud;
+                    Globals.ErrorCode = 0;
+                    Assert.False(FrCore.OpenPort());
+                    Assert.Equal(50, Globals.ErrorCode);
+                    Assert.Equal("50 - Ошибка открытия порта.", Globals.ErrorText);
+                }
+            }
+            finally
+            {
+                (FrCore.StrPort, FrCore.StrBaud) = (port, baud);
+            }
+        }
+
+        [Fact]
+        public void RegisterThatDoesNotAnswerGivesCode52()
+        {
+            using (var line = new Line(withRegister: false))
+            {
+                FrCore.StrPort = line.HostEnd;
+                Assert.True(FrCore.OpenPort());
+                FrCore.GetStatusPtk();
+                Assert.Equal(52, Globals.ErrorCode);
+                Assert.Equal("52 - Нет связи.", Globals.ErrorText);
+            }
+        }
+    }
+
+    public class RegisterTests : IDisposable
+    {
+        private const string Done = " 00 - Ошибок нет. Команда выполнена.";
+        private readonly Line _line = new Line();
+
+        public RegisterTests()
+        {
+            FrCore.StrPort = _line.HostEnd;
+            FrCore.StrBaud = "115200";
+            FrCore.Password = "30";
+            Assert.True(FrCore.OpenPort());
+        }
+
+        public void Dispose()
+        {
+            _line.Dispose();
+        }
+
+        /// <summary>
+        /// The ten-digit BCD number that follows 'U' and the status in the last reply.
+        /// </summary>
+        private static long Number()
+        {
+            return long.Parse(BitConverter.ToString(Globals.TempBuf, 3, 5).Replace("-", ""));
+        }
+
+        private static void AssertDone()
+        {
+            Assert.Equal(Done, Globals.ErrorText);
+            Assert.False(Globals.IsError);
+        }
+
+        [Fact]
+        public void ConnectsAndClearsTheLine()
+        {
+            new FrCore().ClearCommBuf();
+            FrCore.GetStatusCodePtk();
+            AssertDone();
+            Assert.True(FrCore.ClosePort());
+            Assert.True(FrCore.OpenPort());
+            FrCore.GetStatusCodePtk();
+            AssertDone();
+        }
+
+        [Fact]
+        public void EntersAndLeavesAMode()
+        {
+            FrCore.ModeEnter(2);
+            AssertDone();
+            FrCore.GetStatusCodePtk();
+            Assert.Equal(2, Globals.TempBuf[3]);
+            FrCore.ModeExit();
+            AssertDone();
+            FrCore.GetStatusCodePtk();
+            Assert.Equal(0, Globals.TempBuf[3]);
+        }
+
+        [Fact]
+        public void SetsDateAfterConfirmationAndTime()
+        {
+            Assert.True(FrCore.ProgDateFR("18.12.2026 10:20:30"));
+            Assert.True(Globals.again);
+            Assert.Equal(0x16, Globals.ErrorCode);
+            Assert.True(FrCore.ProgDateFR("18.12.2026 10:20:30"));
+            Assert.False(Globals.again);
+            AssertDone();
+            Assert.True(FrCore.ProgTimeFR("18.12.2026 10:20:30"));
+            AssertDone();
+            FrCore.GetStatusPtk();
+            Assert.Equal("18-12-26-10-20-30", BitConverter.ToString(Globals.TempBuf, 2, 6));
+        }
+
+        [Fact]
+        public void SellsWithDiscountAndCashPayments()
+        {
+            FrCore.OpenCheque(EnumSaleType.Sale);
+            AssertDone();
+            FrCore.AddOrRefundInCheque(1500, 1000, 2);
+            AssertDone();
+            FrCore.AddDiscount(EnumAreaDiscount.ByCheque, EnumTypeDiscount.Sum, EnumPath.Discount, 100);
+            AssertDone();
+            FrCore.AddPaymentInCheque(EnumPaymentType.Cash, 1000);
+            AssertDone();
+            FrCore.CloseCheque(EnumPaymentType.Cash, 400);
+            AssertDone();
+            FrCore.GetSumInCashDrawer();
+            Assert.Equal(1400, Number());
+        }
+
+        [Fact]
+        public void RefundsAndCancels()
+        {
+            FrCore.PayInOut(5000);
+            FrCore.OpenCheque(EnumSaleType.SaleReturn);
+            AssertDone();
+            FrCore.AddOrRefundInCheque(1500, 1000, isRefund: true);
+            AssertDone();
+            FrCore.CloseCheque(EnumPaymentType.Cash, 1500);
+            AssertDone();
+            FrCore.GetSumInCashDrawer();
+            Assert.Equal(3500, Number());
+            FrCore.OpenCheque(EnumSaleType.Sale);
+            FrCore.CancelCheque();
+            AssertDone();
+            FrCore.OpenCheque(EnumSaleType.Sale);
+            AssertDone();
+        }
+
+        [Fact]
+        public void OpensAndClosesAShift()
+        {
+            Assert.True(FrCore.OpenShift("Смена номер один"));
+            FrCore.CloseShift();
+            AssertDone();
+            FrCore.GetRegister(EnumRegisterType.ShiftNumber);
+            Assert.Equal(1, Number());
+        }
+
+        [Fact]
+        public void PrintsAnXReport()
+        {
+            FrCore.PayInOut(2500);
+            Assert.True(FrCore.PrintXReport(EnumReportType.XReportBySection));
+            FrCore.GetLastXReportSum();
+            Assert.Equal(2500, Number());
+        }
+
+        [Fact]
+        public void PaysInAndOutAndOpensTheDrawer()
+        {
+            FrCore.PayInOut(5000);
+            AssertDone();
+            FrCore.PayInOut(2000, isOut: true);
+            AssertDone();
+            FrCore.OpenCashDrawer();
+            AssertDone();
+            FrCore.GetSumInCashDrawer();
+            Assert.Equal(3000, Number());
+        }
+
+        [Fact]
+        public void ReadsARegister()
+        {
+            FrCore.PayInOut(1234);
+            FrCore.GetRegister(EnumRegisterType.CashDrawerSum, EnumPaymentType.Cash);
+            AssertDone();
+            Assert.Equal(1234, Number());
+        }
+
+        [Fact]
+        public void PrintsTextInCodePage866()
+        {
+            var sent = new List<string>();
+            FrCore.DataSendHandlerDelegate onSend = (message, command) => sent.Add($"{command} {message}");
+            FrCore.DataSendEvent += onSend;
+            try
+            {
+                for (var mode = 0; mode < 3; mode++)
+                {
+                    FrCore.PrintText("Привет", mode);
+                    AssertDone();
+                }
+            }
+            finally
+            {
+                FrCore.DataSendEvent -= onSend;
+            }
+            Assert.Equal(new[] { "PrintAccountNumber 5F-8F-E0-A8-A2-A5-E2", "PrintText 5E-8F-E0-A8-A2-A5-E2", "PrintNameOfGood 4C-8F-E0-A8-A2-A5-E2" }, sent);
+            FrCore.PrintHeaderOfCheque();
+            AssertDone();
+            FrCore.PrintFooterOfCheque();
+            AssertDone();
+            FrCore.DemoPrn();
+            AssertDone();
+        }
+
+        [Fact]
+        public void ReadsStatusAndDeviceType()
+        {
+            FrCore.ModeEnter(1);
+            FrCore.OpenCheque(EnumSaleType.SaleReturn);
+            FrCore.GetStatusPtk();
+            AssertDone();
+            Assert.Equal(new byte[] { 1, 2 }, new[] { Globals.TempBuf[8], Globals.TempBuf[9] });
+            FrCore.GetStatusCodePtk();
+            Assert.Equal(1, Globals.TempBuf[3]);
+            Assert.True(FrCore.DevType());
+            AssertDone();
+            Assert.Equal("REGISTER STAND-IN", Encoding.ASCII.GetString(Globals.TempBuf, 2, 17));
+        }
+
+        [Fact]
+        public void ReportsARefusedCommand()
+        {
+            FrCore.CancelCheque();
+            Assert.Equal(0x9A, Globals.ErrorCode);
+            Assert.Equal(" 9A - Чек закрыт - операция невозможна.", Globals.ErrorText);
+            Assert.True(Globals.IsError);
+            FrCore.GetStatusCodePtk();
+            AssertDone();
+        }
+
+        [Fact]
+        public void RaisesExchangeEvents()
+        {
+            var seen = new List<string>();
+            FrCore.DataSendHandlerDelegate onSend = (message, command) => seen.Add($"sent {command} {message}");
+            FrCore.DataReceiveHandlerDelegate onReceive = (message, command) => seen.Add($"received {command} {message}");
+            FrCore.DataSendEvent += onSend;
+            FrCore.DataReceiveEvent += onReceive;
+            try
+            {
+                FrCore.GetLastXReportSum();
+            }
+            finally
+            {
+                FrCore.DataSendEvent -= onSend;
+                FrCore.DataReceiveEvent -= onReceive;
+            }
+            Assert.Equal(new[] { "sent GetLastXReportSum 58", "received GetLastXReportSum 02-55-00-00-00-00-00-00-03-56" }, seen);
+        }
+
+        [Fact]
+        public void EscapesDleAndEtxBothWays()
+        {
+            var sent = new List<string>();
+            FrCore.DataSendHandlerDelegate onSend = (message, command) => sent.Add(message);
+            FrCore.DataSendEvent += onSend;
+            try
+            {
+                FrCore.PayInOut(1003);
+            }
+            finally
+            {
+                FrCore.DataSendEvent -= onSend;
+            }
+            Assert.Equal(new[] { "49-00-00-00-00-10-03" }, sent);
+            AssertDone();
+            FrCore.GetSumInCashDrawer();
+            AssertDone();
+            Assert.Equal(1003, Number());
+        }
+    }
+}
