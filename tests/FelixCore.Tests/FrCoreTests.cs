@@ -96,9 +96,15 @@ namespace FelixCore.Tests
     {
         private const string Done = " 00 - Ошибок нет. Команда выполнена.";
         private readonly Line _line = new Line();
+        /// <summary>
+        /// What the exchange events carried during the test, as "sent|received command message".
+        /// </summary>
+        private readonly List<string> _seen = new List<string>();
 
         public RegisterTests()
         {
+            FrCore.DataSendEvent += OnSend;
+            FrCore.DataReceiveEvent += OnReceive;
             FrCore.StrPort = _line.HostEnd;
             FrCore.StrBaud = "115200";
             FrCore.Password = "30";
@@ -107,7 +113,24 @@ namespace FelixCore.Tests
 
         public void Dispose()
         {
+            FrCore.DataSendEvent -= OnSend;
+            FrCore.DataReceiveEvent -= OnReceive;
             _line.Dispose();
+        }
+
+        private void OnSend(string message, string command)
+        {
+            _seen.Add($"sent {command} {message}");
+        }
+
+        private void OnReceive(string message, string command)
+        {
+            _seen.Add($"received {command} {message}");
+        }
+
+        private List<string> Sent()
+        {
+            return _seen.FindAll(line => line.StartsWith("sent "));
         }
 
         /// <summary>
@@ -244,22 +267,12 @@ namespace FelixCore.Tests
         [Fact]
         public void PrintsTextInCodePage866()
         {
-            var sent = new List<string>();
-            FrCore.DataSendHandlerDelegate onSend = (message, command) => sent.Add($"{command} {message}");
-            FrCore.DataSendEvent += onSend;
-            try
+            for (var mode = 0; mode < 3; mode++)
             {
-                for (var mode = 0; mode < 3; mode++)
-                {
-                    FrCore.PrintText("Привет", mode);
-                    AssertDone();
-                }
+                FrCore.PrintText("Привет", mode);
+                AssertDone();
             }
-            finally
-            {
-                FrCore.DataSendEvent -= onSend;
-            }
-            Assert.Equal(new[] { "PrintAccountNumber 5F-8F-E0-A8-A2-A5-E2", "PrintText 5E-8F-E0-A8-A2-A5-E2", "PrintNameOfGood 4C-8F-E0-A8-A2-A5-E2" }, sent);
+            Assert.Equal(new[] { "sent PrintAccountNumber 5F-8F-E0-A8-A2-A5-E2", "sent PrintText 5E-8F-E0-A8-A2-A5-E2", "sent PrintNameOfGood 4C-8F-E0-A8-A2-A5-E2" }, Sent());
             FrCore.PrintHeaderOfCheque();
             AssertDone();
             FrCore.PrintFooterOfCheque();
@@ -297,38 +310,15 @@ namespace FelixCore.Tests
         [Fact]
         public void RaisesExchangeEvents()
         {
-            var seen = new List<string>();
-            FrCore.DataSendHandlerDelegate onSend = (message, command) => seen.Add($"sent {command} {message}");
-            FrCore.DataReceiveHandlerDelegate onReceive = (message, command) => seen.Add($"received {command} {message}");
-            FrCore.DataSendEvent += onSend;
-            FrCore.DataReceiveEvent += onReceive;
-            try
-            {
-                FrCore.GetLastXReportSum();
-            }
-            finally
-            {
-                FrCore.DataSendEvent -= onSend;
-                FrCore.DataReceiveEvent -= onReceive;
-            }
-            Assert.Equal(new[] { "sent GetLastXReportSum 58", "received GetLastXReportSum 02-55-00-00-00-00-00-00-03-56" }, seen);
+            FrCore.GetLastXReportSum();
+            Assert.Equal(new[] { "sent GetLastXReportSum 58", "received GetLastXReportSum 02-55-00-00-00-00-00-00-03-56" }, _seen);
         }
 
         [Fact]
         public void EscapesDleAndEtxBothWays()
         {
-            var sent = new List<string>();
-            FrCore.DataSendHandlerDelegate onSend = (message, command) => sent.Add(message);
-            FrCore.DataSendEvent += onSend;
-            try
-            {
-                FrCore.PayInOut(1003);
-            }
-            finally
-            {
-                FrCore.DataSendEvent -= onSend;
-            }
-            Assert.Equal(new[] { "49-00-00-00-00-10-03" }, sent);
+            FrCore.PayInOut(1003);
+            Assert.Equal(new[] { "sent PayIn 49-00-00-00-00-10-03" }, Sent());
             AssertDone();
             FrCore.GetSumInCashDrawer();
             AssertDone();
