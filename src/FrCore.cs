@@ -144,9 +144,8 @@ namespace FelixCore
         /// ends the frame, then comparing the result with the byte right after that ETX. The XOR
         /// runs over the bytes as received, escape DLEs included, which matches how SendCommand
         /// computes its outgoing checksum over the escaped frame. Example: 02 41 00 03 42 gives
-        /// 41^00^03 = 42, equal to the trailing byte, so the result is true. If no terminating ETX
-        /// is found before len, CrcIn stays 0 and the result is whether the XOR of all bytes is
-        /// zero.
+        /// 41^00^03 = 42, equal to the trailing byte, so the result is true. A reply cut short
+        /// before its terminating ETX and the checksum byte after it gives false.
         /// </summary>
         private static bool CRC_Read(int len)
         {
@@ -157,7 +156,8 @@ namespace FelixCore
             // escaped DLE after it. This lets the ETX test below tell escaped data from the byte
             // that closes the frame.
             bool Peremena = false;
-            for (i = 1; i < len; i++)
+            // The loop stops before the last byte, so each look-ahead at i + 1 stays in the reply.
+            for (i = 1; i < len - 1; i++)
             {
 
                 if (RxBuf[i] == 0x10)
@@ -199,6 +199,7 @@ namespace FelixCore
                     break;
                 }
             }
+            if (i >= len - 1) { return false; }
             if (CrcIn != CrcOut) { return false; }
             return true;
         }
@@ -1440,9 +1441,9 @@ namespace FelixCore
             kolIn = _port.Read(RxBuf, 0, kolIn);
             Array.Resize(ref RxBuf, kolIn);
 
-            // A reply must start with STX. Otherwise code 53 is set and neither ACK nor NAK is
-            // sent.
-            if (RxBuf[0] != Stx)
+            // A reply must start with STX. Otherwise, or when nothing came, code 53 is set and
+            // neither ACK nor NAK is sent.
+            if (kolIn == 0 || RxBuf[0] != Stx)
             {
                 Globals.ErrorText = "53 - Нет ответа.";
                 Globals.ErrorCode = 53;
@@ -1481,16 +1482,16 @@ namespace FelixCore
                 RxBuf[kolOut] = TempRxBuf[ii];
                 kolOut++;
             }
-            // Globals.TempBuf receives a copy of the whole RxBuf array. This is the reply the
-            // query methods leave for their callers, and it is refreshed on every exchange that
-            // gets this far, whether or not the checksum matched.
-            Globals.TempBuf = new byte[RxBuf.Length];
-            Array.Copy(RxBuf, Globals.TempBuf, RxBuf.Length);
+            // Globals.TempBuf receives the kolOut bytes of the unescaped reply. This is the reply
+            // the query methods leave for their callers, and it is refreshed on every exchange
+            // that gets this far, whether or not the checksum matched.
+            Globals.TempBuf = new byte[kolOut];
+            Array.Copy(RxBuf, Globals.TempBuf, kolOut);
             DataReceiveEvent?.Invoke(BitConverter.ToString(Globals.TempBuf), ((EnumFrCommand)data[0]).ToString());
             // Status byte position: for command 0x3F it is RxBuf[2], unless RxBuf[1] is 0x44, in
             // which case the status is taken as zero. For command 0xA5 it is RxBuf[1]. For every
-            // other command it is RxBuf[2].
-            if (prKodError)
+            // other command it is RxBuf[2]. It is read only from a reply whose checksum matched.
+            if (prKodError && TxBuf[0] == Ack)
             {
                 if (command[0] == (0x3f - SeriaNumber[0]))
                 {

@@ -4,7 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using FelixCore.Enums;
+using RJCP.IO.Ports;
 using Xunit;
 
 // FrCore's state is static, so the tests run one at a time.
@@ -23,19 +25,19 @@ namespace FelixCore.Tests
         private readonly Process _register;
 
         public string HostEnd => Path.Combine(_folder, "host");
+        public string RegisterEnd => Path.Combine(_folder, "register");
 
         public Line(bool withRegister = true)
         {
             Directory.CreateDirectory(_folder);
-            var registerEnd = Path.Combine(_folder, "register");
-            _socat = Start("socat", $"pty,raw,echo=0,link={registerEnd} pty,raw,echo=0,link={HostEnd}");
-            for (var i = 0; i < 50 && !(File.Exists(registerEnd) && File.Exists(HostEnd)); i++)
+            _socat = Start("socat", $"pty,raw,echo=0,link={RegisterEnd} pty,raw,echo=0,link={HostEnd}");
+            for (var i = 0; i < 50 && !(File.Exists(RegisterEnd) && File.Exists(HostEnd)); i++)
             {
                 Thread.Sleep(100);
             }
             if (withRegister)
             {
-                _register = Start("mono", $"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FiscalRegister.exe")} {registerEnd}");
+                _register = Start("mono", $"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FiscalRegister.exe")} {RegisterEnd}");
             }
         }
 
@@ -89,6 +91,56 @@ namespace FelixCore.Tests
                 Assert.Equal(52, Globals.ErrorCode);
                 Assert.Equal("52 - Нет связи.", Globals.ErrorText);
             }
+        }
+
+        [Fact]
+        public async Task ACutShortReplyIsRefused()
+        {
+            // The reply, the code it gives and what the host answers it with (0x15 NAK, 0 nothing).
+            foreach (var (reply, code, answer) in new[] { ("", 53, 0), ("02", 54, 0x15), ("02-55", 54, 0x15), ("02-55-00-03", 54, 0x15), ("02-55-00-10", 54, 0x15) })
+            {
+                using (var line = new Line(withRegister: false))
+                {
+                    var register = new SerialPortStream { PortName = line.RegisterEnd, ReadTimeout = 5000 };
+                    register.Open();
+                    var bytes = reply == "" ? new byte[0] : Array.ConvertAll(reply.Split('-'), b => Convert.ToByte(b, 16));
+                    var device = Task.Run(() => Answer(register, bytes));
+                    FrCore.StrPort = line.HostEnd;
+                    FrCore.StrBaud = "115200";
+                    Assert.True(FrCore.OpenPort());
+                    FrCore.GetStatusCodePtk();
+                    Assert.Equal(code, Globals.ErrorCode);
+                    Assert.Equal(answer, await device);
+                    register.Close();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Plays the register up to its reply, then gives the host's next byte, or 0 if none came.
+        /// </summary>
+        private static int Answer(SerialPortStream register, byte[] reply)
+        {
+            var buffer = new byte[260];
+            while (register.Read(buffer, 0, buffer.Length) > 0)
+            {
+                switch (buffer[0])
+                {
+                    case 0x05:
+                    case 0x02:
+                        register.Write(new byte[] { 0x06 }, 0, 1);
+                        break;
+                    case 0x04:
+                        register.Write(new byte[] { 0x05 }, 0, 1);
+                        break;
+                    case 0x06:
+                        register.Write(reply, 0, reply.Length);
+                        break;
+                    default:
+                        return buffer[0];
+                }
+            }
+            return 0;
         }
     }
 
