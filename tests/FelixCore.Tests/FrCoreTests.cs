@@ -97,14 +97,13 @@ namespace FelixCore.Tests
         public async Task ACutShortReplyIsRefused()
         {
             // The reply, the code it gives and what the host answers it with (0x15 NAK, 0 nothing).
-            foreach (var (reply, code, answer) in new[] { ("", 53, 0), ("02", 54, 0x15), ("02-55", 54, 0x15), ("02-55-00-03", 54, 0x15), ("02-55-00-10", 54, 0x15) })
+            foreach (var (reply, code, answer) in new[] { (new byte[0], 53, 0), (new byte[] { 2 }, 54, 0x15), (new byte[] { 2, 0x55 }, 54, 0x15), (new byte[] { 2, 0x55, 0, 3 }, 54, 0x15), (new byte[] { 2, 0x55, 0, 0x10 }, 54, 0x15) })
             {
                 using (var line = new Line(withRegister: false))
                 {
                     var register = new SerialPortStream { PortName = line.RegisterEnd, ReadTimeout = 5000 };
                     register.Open();
-                    var bytes = reply == "" ? new byte[0] : Array.ConvertAll(reply.Split('-'), b => Convert.ToByte(b, 16));
-                    var device = Task.Run(() => Answer(register, bytes));
+                    var device = Task.Run(() => Answer(register, reply));
                     FrCore.StrPort = line.HostEnd;
                     FrCore.StrBaud = "115200";
                     Assert.True(FrCore.OpenPort());
