@@ -150,12 +150,12 @@ namespace FelixCore
         private static bool CRC_Read(int len)
         {
             int i;
-            byte CrcIn = 0;
-            byte CrcOut = 0;
-            // Peremena is set on a DLE that escapes a following DLE or ETX, and cleared on the
+            byte receivedCrc = 0;
+            byte computedCrc = 0;
+            // escapeOpen is set on a DLE that escapes a following DLE or ETX, and cleared on the
             // escaped DLE after it. This lets the ETX test below tell escaped data from the byte
             // that closes the frame.
-            bool Peremena = false;
+            bool escapeOpen = false;
             // The loop stops before the last byte, so each look-ahead at i + 1 stays in the reply.
             for (i = 1; i < len - 1; i++)
             {
@@ -167,9 +167,9 @@ namespace FelixCore
                     // open.
                     if (RxBuf[i + 1] == 0x10 || RxBuf[i + 1] == 0x03)
                     {
-                        if (!Peremena)
+                        if (!escapeOpen)
                         {
-                            Peremena = true;
+                            escapeOpen = true;
                             escapeStarted = true;
                         }
                     }
@@ -177,30 +177,30 @@ namespace FelixCore
                     // opened by the previous byte.
                     if (!escapeStarted && RxBuf[i - 1] == 0x10)
                     {
-                        if (Peremena)
+                        if (escapeOpen)
                         {
-                            Peremena = false;
+                            escapeOpen = false;
                         }
                     }
                 }
 
                 // The XOR comes before the end test, so the terminating ETX is part of the sum, as
                 // it is on the sending side.
-                CrcOut ^= RxBuf[i];
+                computedCrc ^= RxBuf[i];
                 // An ETX ends the frame when no DLE precedes it, or when the preceding DLE was
-                // itself escaped data. Trace 10 10 03: the first DLE sets Peremena, the second
-                // clears it, so the 03 is the terminator. In 10 03 the DLE sets Peremena, and the
+                // itself escaped data. Trace 10 10 03: the first DLE sets escapeOpen, the second
+                // clears it, so the 03 is the terminator. In 10 03 the DLE sets escapeOpen, and the
                 // 03 is treated as data.
-                if ((RxBuf[i] == 0x03 && RxBuf[i - 1] != 0x10) || (RxBuf[i] == 0x03 && RxBuf[i - 1] == 0x10 && !Peremena))
+                if ((RxBuf[i] == 0x03 && RxBuf[i - 1] != 0x10) || (RxBuf[i] == 0x03 && RxBuf[i - 1] == 0x10 && !escapeOpen))
                 {
                     // The received checksum is the byte after the terminating ETX; the loop stops
                     // here so trailing bytes are ignored.
-                    CrcIn = RxBuf[i + 1];
+                    receivedCrc = RxBuf[i + 1];
                     break;
                 }
             }
             if (i >= len - 1) { return false; }
-            if (CrcIn != CrcOut) { return false; }
+            if (receivedCrc != computedCrc) { return false; }
             return true;
         }
 
@@ -1265,7 +1265,7 @@ namespace FelixCore
         /// </summary>
         private static bool SendCommand(byte[] data, int kolIn, bool prInData, bool prKodError)
         {
-            bool pr_YesOtvet = true;
+            bool failed = true;
             int ii;
             int kolOut;
             // SeriaNumber is zeroed and never changed here, so the subtraction from data[0] and
@@ -1304,11 +1304,11 @@ namespace FelixCore
                     _port.Read(RxBuf, 0, 1);
                     if (RxBuf[0] == Ack)
                     {
-                        pr_YesOtvet = false;
+                        failed = false;
                         break;
                     }
                 }
-                if (pr_YesOtvet)
+                if (failed)
                 {
                     Globals.ErrorText = "52 - Нет связи.";
                     Globals.ErrorCode = 52;
@@ -1375,7 +1375,7 @@ namespace FelixCore
             // kolOut now includes the checksum byte and is the exact number of bytes to send.
             kolOut++;
 
-            pr_YesOtvet = true;
+            failed = true;
 
             try
             {
@@ -1390,12 +1390,12 @@ namespace FelixCore
                     _port.Read(RxBuf, 0, 1);
                     if (RxBuf[0] == Ack)
                     {
-                        pr_YesOtvet = false;
+                        failed = false;
                         break;
                     }
                 }
 
-                if (pr_YesOtvet)
+                if (failed)
                 {
                     Globals.ErrorText = "52 - Нет связи.";
                     Globals.ErrorCode = 52;
@@ -1520,7 +1520,7 @@ namespace FelixCore
             {
                 // Without status checking, the status byte is ignored and only the checksum
                 // outcome below decides the result.
-                pr_YesOtvet = false;
+                failed = false;
             }
 
             // A bad checksum sends NAK and fails with code 54. The device is not asked to resend,
@@ -1557,11 +1557,11 @@ namespace FelixCore
                 {
                     if (command[0] == (0x84 - SeriaNumber[0]) && KodError[0] == 0x18)
                     {
-                        pr_YesOtvet = false;
+                        failed = false;
                     }
                     if (command[0] == 0xE0 && KodError[0] == 0x7A || command[0] == 0xE0 && KodError[0] == 0x46)
                     {
-                        pr_YesOtvet = false;
+                        failed = false;
                     }
                     if (command[0] == 0x64 && KodError[0] == 0x16)
                     {
@@ -1572,12 +1572,12 @@ namespace FelixCore
                         {
                             if (KodError[0] == 0x16)
                             {
-                                pr_YesOtvet = false;
+                                failed = false;
                                 Globals.again = true;
                             }
                             else
                             { // послали подтверждения ввода даты
-                                pr_YesOtvet = true;
+                                failed = true;
                             }
                         }
                     }
@@ -1591,22 +1591,21 @@ namespace FelixCore
                     {
                         if (command[0] == 0x7B || command[0] == 0x7C || command[0] == 0x7D)
                         {
-                            pr_YesOtvet = false;
+                            failed = false;
                         }
                         else
                         {
-                            pr_YesOtvet = GetErrors(KodError, true).stop == false;
+                            failed = GetErrors(KodError, true).stop == false;
                         }
                     }
                     else
                     {
-                        pr_YesOtvet = GetErrors(KodError, true).stop == false;
+                        failed = GetErrors(KodError, true).stop == false;
                     }
                 }
             }
 
-            // At this point pr_YesOtvet set means the command failed.
-            if (pr_YesOtvet)
+            if (failed)
             {
                 return false;
             }
