@@ -1268,20 +1268,10 @@ namespace FelixCore
             bool failed = true;
             int ii;
             int kolOut;
-            // SeriaNumber is zeroed and never changed here, so the subtraction from data[0] and
-            // the comparisons against 0x3f - SeriaNumber[0], 0xa5 - SeriaNumber[0] and 0x84 -
-            // SeriaNumber[0] act on the plain command codes.
-            byte[] SeriaNumber = new byte[2];
             byte[] command = new byte[2];
             // Only KodError[0] is used. It receives the status byte taken from the reply and is
             // passed to GetErrors as its charOtv.
             byte[] KodError = new byte[2];
-            byte CalcCRC = 0;
-
-            for (ii = 0; ii < 2; ii++)
-            {
-                SeriaNumber[ii] = 0;
-            }
 
             try
             {
@@ -1326,29 +1316,11 @@ namespace FelixCore
             // by a 0x10 escape, ETX, then the XOR of every byte between STX and the checksum.
             // Example: data 10 05 becomes 02 00 00 10 10 05 03 06, since 00^00^10^10^05^03 = 06.
             TxBuf[0] = Stx;
-            // With SeriaNumber zero, this adjustment leaves the command byte unchanged. The value
-            // 224 (0xE0) is excluded from it.
-            if (data[0] != 224)
-            {
-                data[0] -= SeriaNumber[0];
-            }
-            for (ii = 0; ii < 2; ii++)
-            {
-                command[ii] = 0;
-            }
             // command[0] keeps the command code for the status decoding and the special cases
             // further down, because data itself is not consulted there.
             command[0] = data[0];
-            CalcCRC = 0;
-            // Each of these two computations always yields zero, so bytes 1 and 2 of the frame are
-            // 0x00.
-            CalcCRC = (byte)(CalcCRC * 0x10);
-            CalcCRC = (byte)(CalcCRC | 0x00);
-            TxBuf[1] = CalcCRC;
-            CalcCRC = 0;
-            CalcCRC = (byte)(CalcCRC * 0x10);
-            CalcCRC = (byte)(CalcCRC | 0x00);
-            TxBuf[2] = CalcCRC;
+            TxBuf[1] = 0;
+            TxBuf[2] = 0;
             kolOut = 3;
             // kolOut tracks the next free TxBuf index. A payload too long for the 260-byte TxBuf
             // throws here, outside any try, so the exception reaches the caller without a code
@@ -1493,7 +1465,7 @@ namespace FelixCore
             // other command it is RxBuf[2]. It is read only from a reply whose checksum matched.
             if (prKodError && TxBuf[0] == Ack)
             {
-                if (command[0] == (0x3f - SeriaNumber[0]))
+                if (command[0] == (0x3f))
                 {
                     if (RxBuf[1] != 0x44)
                     {
@@ -1506,7 +1478,7 @@ namespace FelixCore
                 }
                 else
                 {
-                    if (command[0] == (0xa5 - SeriaNumber[0]))
+                    if (command[0] == (0xa5))
                     {
                         KodError[0] = RxBuf[1];
                     }
@@ -1550,12 +1522,12 @@ namespace FelixCore
                 // status 0x7A or 0x46 for command 0xE0, and status 0x16 for command 0x64. Only the
                 // last pair calls GetErrors. The others leave Globals holding the error code and
                 // text from an earlier call.
-                if ((command[0] == (0x84 - SeriaNumber[0]) && KodError[0] == 0x18) ||
+                if ((command[0] == (0x84) && KodError[0] == 0x18) ||
                     (command[0] == 0xE0 && KodError[0] == 0x7A) ||
                     (command[0] == 0xE0 && KodError[0] == 0x46) ||
                     (command[0] == 0x64 && KodError[0] == 0x16))
                 {
-                    if (command[0] == (0x84 - SeriaNumber[0]) && KodError[0] == 0x18)
+                    if (command[0] == (0x84) && KodError[0] == 0x18)
                     {
                         failed = false;
                     }
