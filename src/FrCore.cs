@@ -26,8 +26,7 @@ namespace FelixCore
     public class FrCore
     {
         /// <summary>
-        /// Protocol control bytes. CRC_Read and the unescaping loop in SendCommand use the literals
-        /// 0x10 and 0x03, which equal Dle and Etx, so a change here must be matched there.
+        /// Protocol control bytes.
         /// </summary>
         private const byte Stx = 2;
         private const byte Ack = 6;
@@ -160,12 +159,12 @@ namespace FelixCore
             for (i = 1; i < len - 1; i++)
             {
 
-                if (RxBuf[i] == 0x10)
+                if (RxBuf[i] == Dle)
                 {
                     bool escapeStarted = false;
                     // A DLE followed by DLE or ETX begins an escape pair, unless one is already
                     // open.
-                    if (RxBuf[i + 1] == 0x10 || RxBuf[i + 1] == 0x03)
+                    if (RxBuf[i + 1] == Dle || RxBuf[i + 1] == Etx)
                     {
                         if (!escapeOpen)
                         {
@@ -175,7 +174,7 @@ namespace FelixCore
                     }
                     // A DLE directly after a DLE is the escaped data byte, which closes the pair
                     // opened by the previous byte.
-                    if (!escapeStarted && RxBuf[i - 1] == 0x10)
+                    if (!escapeStarted && RxBuf[i - 1] == Dle)
                     {
                         if (escapeOpen)
                         {
@@ -191,7 +190,7 @@ namespace FelixCore
                 // itself escaped data. Trace 10 10 03: the first DLE sets escapeOpen, the second
                 // clears it, so the 03 is the terminator. In 10 03 the DLE sets escapeOpen, and the
                 // 03 is treated as data.
-                if ((RxBuf[i] == 0x03 && RxBuf[i - 1] != 0x10) || (RxBuf[i] == 0x03 && RxBuf[i - 1] == 0x10 && !escapeOpen))
+                if ((RxBuf[i] == Etx && RxBuf[i - 1] != Dle) || (RxBuf[i] == Etx && RxBuf[i - 1] == Dle && !escapeOpen))
                 {
                     // The received checksum is the byte after the terminating ETX; the loop stops
                     // here so trailing bytes are ignored.
@@ -1327,9 +1326,9 @@ namespace FelixCore
             // being set in Globals.
             for (ii = 0; ii < data.Length; ii++)
             {
-                if (data[ii] == 0x10 || data[ii] == 0x03)
+                if (data[ii] == Dle || data[ii] == Etx)
                 {
-                    TxBuf[kolOut] = 0x10;
+                    TxBuf[kolOut] = Dle;
                     kolOut++;
                 }
                 TxBuf[kolOut] = data[ii];
@@ -1465,7 +1464,7 @@ namespace FelixCore
             // other command it is RxBuf[2]. It is read only from a reply whose checksum matched.
             if (prKodError && TxBuf[0] == Ack)
             {
-                if (command[0] == (0x3f))
+                if (command[0] == (byte)EnumFrCommand.GetStatusPtk)
                 {
                     if (RxBuf[1] != 0x44)
                     {
@@ -1478,7 +1477,7 @@ namespace FelixCore
                 }
                 else
                 {
-                    if (command[0] == (0xa5))
+                    if (command[0] == (byte)EnumFrCommand.GetDeviceType)
                     {
                         KodError[0] = RxBuf[1];
                     }
@@ -1522,12 +1521,12 @@ namespace FelixCore
                 // status 0x7A or 0x46 for command 0xE0, and status 0x16 for command 0x64. Only the
                 // last pair calls GetErrors. The others leave Globals holding the error code and
                 // text from an earlier call.
-                if ((command[0] == (0x84) && KodError[0] == 0x18) ||
+                if ((command[0] == 0x84 && KodError[0] == 0x18) ||
                     (command[0] == 0xE0 && KodError[0] == 0x7A) ||
                     (command[0] == 0xE0 && KodError[0] == 0x46) ||
-                    (command[0] == 0x64 && KodError[0] == 0x16))
+                    (command[0] == (byte)EnumFrCommand.SetDate && KodError[0] == 0x16))
                 {
-                    if (command[0] == (0x84) && KodError[0] == 0x18)
+                    if (command[0] == 0x84 && KodError[0] == 0x18)
                     {
                         failed = false;
                     }
@@ -1535,7 +1534,7 @@ namespace FelixCore
                     {
                         failed = false;
                     }
-                    if (command[0] == 0x64 && KodError[0] == 0x16)
+                    if (command[0] == (byte)EnumFrCommand.SetDate && KodError[0] == 0x16)
                     {
                         // GetErrors returns stop true for 0x16, so this path clears the failure
                         // flag and sets Globals.again. ProgDateFR resets again before it sends, so
@@ -2176,7 +2175,7 @@ namespace FelixCore
 
         /// <summary>
         /// The three enum arguments each go out as one byte after the zero byte. The width of the
-        /// sum depends on typeDiscount: numeric value 0 formats it as six digits (500 gives
+        /// sum depends on typeDiscount: Percentage formats it as six digits (500 gives
         /// 000500), and any other value uses ten (0000000500).
         /// </summary>
         public static void AddDiscount(EnumAreaDiscount area, EnumTypeDiscount typeDiscount, EnumPath enumPath, int sum)
@@ -2190,7 +2189,7 @@ namespace FelixCore
                     writer.Write((byte)area);
                     writer.Write((byte)typeDiscount);
                     writer.Write((byte)enumPath);
-                    writer.Write((int)typeDiscount == 0 ? Globals.StrToBCD(sum.ToString("000000")) : Globals.StrToBCD(sum.ToString("0000000000")));
+                    writer.Write(typeDiscount == EnumTypeDiscount.Percentage ? Globals.StrToBCD(sum.ToString("000000")) : Globals.StrToBCD(sum.ToString("0000000000")));
 
                     var data = memoryStream.ToArray();
 
