@@ -9,9 +9,7 @@
  * succeed first and exchanges must never overlap.
  */
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using System.Text;
 using RJCP.IO.Ports;
@@ -110,7 +108,7 @@ namespace FelixCore
             }
             catch (Exception)
             {
-                Globals.ErrorText = $"50 - Ошибка открытия порта.";
+                Globals.ErrorText = "50 - Ошибка открытия порта.";
                 Globals.ErrorCode = 50;
                 return false;
             }
@@ -132,7 +130,7 @@ namespace FelixCore
             }
             catch (Exception)
             {
-                Globals.ErrorText = $"51 - Ошибка закрытия порта.";
+                Globals.ErrorText = "51 - Ошибка закрытия порта.";
                 Globals.ErrorCode = 51;
                 return false;
             }
@@ -1701,8 +1699,7 @@ namespace FelixCore
                     writer.Write(Globals.StrToBCD(strWrTime));
                     var data = memoryStream.ToArray();
                     DataSendEvent?.Invoke(BitConverter.ToString(data), ((EnumFrCommand)data[0]).ToString());
-                    var result = SendCommand(data, 6, false, true);
-                    return result;
+                    return SendCommand(data, 6, false, true);
                 }
             }
         }
@@ -1713,15 +1710,13 @@ namespace FelixCore
         /// </summary>
         public static void OpenCheque(EnumSaleType saleType)
         {
-            var type = (byte)saleType;
-
             using (var memoryStream = new MemoryStream())
             {
                 using (var writer = new BinaryWriter(memoryStream))
                 {
                     writer.Write((byte)EnumFrCommand.OpenCheque);
                     writer.Write((byte)0);
-                    writer.Write(type);
+                    writer.Write((byte)saleType);
 
                     var data = memoryStream.ToArray();
 
@@ -1907,15 +1902,13 @@ namespace FelixCore
         /// </summary>
         public static void CloseCheque(EnumPaymentType paymentType, int sum)
         {
-            var type = (byte)paymentType;
-
             using (var memoryStream = new MemoryStream())
             {
                 using (var writer = new BinaryWriter(memoryStream))
                 {
                     writer.Write((byte)EnumFrCommand.CloseCheque);
                     writer.Write((byte)0);//Byte password
-                    writer.Write(type);//Byte Payment type
+                    writer.Write((byte)paymentType);//Byte Payment type
                     writer.Write(Globals.StrToBCD(sum.ToString("0000000000")));//Str(12) sum
 
                     var data = memoryStream.ToArray();
@@ -2081,8 +2074,7 @@ namespace FelixCore
 
                     if (!string.IsNullOrEmpty(message))
                     {
-                        var _message = ConvertTo866(message, 38);
-                        writer.Write(_message);
+                        writer.Write(ConvertTo866(message, 38));
                     }
 
                     var data = memoryStream.ToArray();
