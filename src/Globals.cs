@@ -1,6 +1,6 @@
 /*
  * Holds static state shared across the whole process: text and error fields, flags, a single
- * 260-byte buffer, and a hex-to-bytes helper for passwords.
+ * 260-byte buffer, and a hex-to-bytes helper for the password, dates, times and sums.
  */
 namespace FelixCore
 {
@@ -21,9 +21,9 @@ namespace FelixCore
         /// Reads the text as hex digits, two per byte, so "1234" gives {0x12, 0x34}; text that is
         /// not valid hex makes Parse throw.
         /// </summary>
-        public static  byte[] StrToBCD(string pswd)
+        public static  byte[] StrToBCD(string text)
         {
-            return  System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary.Parse(pswd).Value;
+            return  System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary.Parse(text).Value;
         }
     }
 }
